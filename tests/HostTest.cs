@@ -31,5 +31,14 @@ public abstract class HostTest
     protected string Log => Output.ToString().Substring(start);
 
     // Runs the lines and returns the last screen line.
-    protected string Run(params string[] lines) => lines.Select(host.Run).Last();
+    protected string Run(params string[] lines)
+    {
+        string screen = "";
+        foreach (string line in lines)
+        {
+            screen = host.Run(line);
+        }
+
+        return screen;
+    }
 }
