@@ -19,8 +19,6 @@ namespace Photon.Realtime
 {
     public enum ReceiverGroup
     {
-        Others,
-        All,
         MasterClient
     }
 
