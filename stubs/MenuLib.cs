@@ -42,7 +42,8 @@ namespace MenuLib.MonoBehaviors
         public void OpenPage(bool openOnTop)
         {
             MenuManager manager = MenuManager.instance;
-            manager.PageAdd(menuPage!);
+            MenuPage page = menuPage!;
+            manager.PageAdd(page);
             if (openOnTop)
             {
                 MenuAPI.PagesAddedOnTop.Remove(this);
@@ -50,12 +51,12 @@ namespace MenuLib.MonoBehaviors
                 return;
             }
 
-            if (!ReferenceEquals(manager.PageCurrent(), menuPage))
+            if (!ReferenceEquals(manager.PageCurrent(), page))
             {
-                menuPage!.pageUnderThisPage = manager.PageCurrent();
+                page.pageUnderThisPage = manager.PageCurrent();
             }
 
-            manager.PageSetCurrent(menuPage.menuPageIndex, menuPage);
+            manager.PageSetCurrent(page.menuPageIndex, page);
         }
 
         public void ClosePage(bool closePagesAddedOnTop)
