@@ -129,7 +129,7 @@ public sealed class Host
     private static string[] Names(string list) =>
         list.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
 
-    public static string Screen()
+    private static string Screen()
     {
         MenuPage? current = MenuManager.instance.PageCurrent();
         string page = current is null ? "none" : current.menuPageIndex + (current == null ? " (destroyed)" : "");
@@ -140,7 +140,7 @@ public sealed class Host
             : ReferenceEquals(current, popup.menuPage) ? "open as the current page"
             : "open on top";
         return "screen: page " + page + "; vote " + vote + " [" + string.Join(", ", Vote.VoteOptionButtons.Select(button => button.Label)) +
-               "]; next map " + (Vote.NextMapLabel != null ? Vote.NextMapLabel!.name : "none") +
+               "]; next map " + (Vote.NextMapLabel != null ? Vote.NextMapLabel.name : "none") +
                "; vote input " + (Vote.DisableInput ? "off" : "on");
     }
 }

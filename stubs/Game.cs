@@ -120,10 +120,20 @@ public class MenuManager : MonoBehaviour
             pageObject.AddComponent<MenuPageLobby>();
         }
 
-        PageAdd(page);
-        page.pageUnderThisPage = currentMenuPage;
-        PageSetCurrent(menuPageIndex, page);
+        PageOpenOver(page);
         return page;
+    }
+
+    // Makes the page current, with the page current before under it.
+    internal void PageOpenOver(MenuPage page)
+    {
+        PageAdd(page);
+        if (!ReferenceEquals(currentMenuPage, page))
+        {
+            page.pageUnderThisPage = currentMenuPage;
+        }
+
+        PageSetCurrent(page.menuPageIndex, page);
     }
 
     public void PageSetCurrent(MenuPageIndex menuPageIndex, MenuPage? menuPage)

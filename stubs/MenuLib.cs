@@ -41,22 +41,15 @@ namespace MenuLib.MonoBehaviors
         // top while the current page stays current.
         public void OpenPage(bool openOnTop)
         {
-            MenuManager manager = MenuManager.instance;
-            MenuPage page = menuPage!;
-            manager.PageAdd(page);
-            if (openOnTop)
+            if (!openOnTop)
             {
-                MenuAPI.PagesAddedOnTop.Remove(this);
-                MenuAPI.PagesAddedOnTop.Add(this);
+                MenuManager.instance.PageOpenOver(menuPage!);
                 return;
             }
 
-            if (!ReferenceEquals(manager.PageCurrent(), page))
-            {
-                page.pageUnderThisPage = manager.PageCurrent();
-            }
-
-            manager.PageSetCurrent(page.menuPageIndex, page);
+            MenuManager.instance.PageAdd(menuPage!);
+            MenuAPI.PagesAddedOnTop.Remove(this);
+            MenuAPI.PagesAddedOnTop.Add(this);
         }
 
         public void ClosePage(bool closePagesAddedOnTop)
