@@ -723,7 +723,7 @@ internal static class VoteEndPatch
         VoteState.Pending = false; // nothing left to reopen: this client's vote is over
         try
         {
-            bool everyone = SemiFunc.IsMasterClientOrSingleplayer();
+            bool isHost = SemiFunc.IsMasterClientOrSingleplayer();
 
             List<string> options = VoteState.OptionLevels();
             int nonRandom = options.Count(level => level != "Random");
@@ -736,13 +736,13 @@ internal static class VoteEndPatch
                 ? (Time.realtimeSinceStartup - VoteState.BuiltAt).ToString("0.0") + " s"
                 : "an unknown time";
 
-            Plugin.Log.LogInfo("Vote ended on " + winningMap + " (" + (everyone ? "host" : "client") + "): " +
+            Plugin.Log.LogInfo("Vote ended on " + winningMap + " (" + (isHost ? "host" : "client") + "): " +
                                voted + " of " + players + " players voted; this machine's list had " +
                                nonRandom + " map(s); it voted: " + (voteWasLocal ? "yes" : "no") +
                                "; its vote popup was built " + builtWhen + " earlier.");
 
             // Only a client gets the spinless ending. The host always runs the original.
-            if (!everyone && winningMap != null && !SpinCanFinish(winningMap, out string why))
+            if (!isHost && winningMap != null && !SpinCanFinish(winningMap, out string why))
             {
                 Plugin.Log.LogWarning("Vote winner " + winningMap + ": " + why + " (this client's list: " + string.Join(", ", options) +
                                       "); MapVotePlus's end-of-vote animation would never finish. Ended the vote without it.");
