@@ -25,7 +25,7 @@ namespace MapVotePlusUiFix
         {
             if (SemiFunc.IsMasterClient()) return true; // Host uses its own state fully.
             // Any other payload type goes to the original handler untouched.
-            if (!(data.CustomData is Dictionary<int, string> vote)) return true;
+            if (!(data.CustomData is Dictionary<int, string> hostVotes)) return true;
 
             try
             {
@@ -39,7 +39,7 @@ namespace MapVotePlusUiFix
                 // Clearing first drops votes the host no longer has, so the local table ends up an
                 // exact copy of the host's.
                 myVotes.Clear();
-                foreach (var kv in vote) myVotes[kv.Key] = kv.Value;
+                foreach (var kv in hostVotes) myVotes[kv.Key] = kv.Value;
 
                 // Setting the won map to null on a static field, then refreshing labels, makes the
                 // buttons show the new counts.
@@ -48,7 +48,7 @@ namespace MapVotePlusUiFix
 
                 if (levelCount > 0 || optionCount > 0)
                 {
-                    Plugin.Log.LogInfo("Host vote sync (" + vote.Count + " votes): kept this client's map list (" + levelCount + ") and vote buttons (" + optionCount + ") that MapVotePlus would have cleared.");
+                    Plugin.Log.LogInfo("Host vote sync (" + hostVotes.Count + " votes): kept this client's map list (" + levelCount + ") and vote buttons (" + optionCount + ") that MapVotePlus would have cleared.");
                 }
                 // Returning false skips the original handler, which is what keeps the map list and
                 // buttons intact.

@@ -217,8 +217,8 @@ internal static class VoteState
 
     internal static Dictionary<int, string>? Votes()
     {
-        object? box = Plugin.CurrentVotesField!.GetValue(null);
-        return box is null ? null : Plugin.VotesValuesField!.GetValue(box) as Dictionary<int, string>;
+        object? currentVotes = Plugin.CurrentVotesField!.GetValue(null);
+        return currentVotes is null ? null : Plugin.VotesValuesField!.GetValue(currentVotes) as Dictionary<int, string>;
     }
 
     internal static bool IsOpen(REPOPopupPage? popup)
@@ -359,10 +359,10 @@ internal static class ClientMapSyncPatch
 
                 if (!Plugin.IsAnotherMenuOpen())
                 {
-                    REPOPopupPage? builtOn = Plugin.VotePopupField!.GetValue(null) as REPOPopupPage;
+                    REPOPopupPage? existing = Plugin.VotePopupField!.GetValue(null) as REPOPopupPage;
                     // The count is -1 when the current popup was not built through the recorded
                     // path, and then no rebuild message is logged.
-                    int builtFrom = builtOn != null && builtOn == VoteState.BuiltPopup ? VoteState.BuiltFrom.Count : -1;
+                    int builtFrom = existing != null && existing == VoteState.BuiltPopup ? VoteState.BuiltFrom.Count : -1;
                     Plugin.OpenVote(false, false);
                     if (builtFrom >= 0)
                     {
@@ -524,7 +524,7 @@ internal static class PendingVotePatch
 [HarmonyPatch]
 internal static class CreateVotePopupPatch
 {
-    static System.Reflection.MethodBase TargetMethod() => AccessTools.Method(Plugin.MapVoteType!, "CreateVotePopup")!;
+    static MethodBase TargetMethod() => AccessTools.Method(Plugin.MapVoteType!, "CreateVotePopup")!;
 
     static void Prefix(bool isInMenu, bool isInLobby)
     {
@@ -680,10 +680,10 @@ internal static class CreateVotePopupPatch
 
             MenuPage? lobbyPage = lobby.GetComponent<MenuPage>();
             MenuPageIndex current = (MenuPageIndex) Plugin.CurrentMenuPageField!.GetValue(manager)!;
-            MenuPage? holder = Plugin.CurrentMenuPageObjectField!.GetValue(manager) as MenuPage;
+            MenuPage? currentPage = Plugin.CurrentMenuPageObjectField!.GetValue(manager) as MenuPage;
             // This only acts when the popup, not the lobby page, holds the current page. Otherwise
             // focus is already right.
-            if (lobbyPage == null || current == MenuPageIndex.Lobby || holder != popup.menuPage)
+            if (lobbyPage == null || current == MenuPageIndex.Lobby || currentPage != popup.menuPage)
             {
                 return;
             }
@@ -713,7 +713,7 @@ internal static class VoteEndPatch
 {
     static bool Prepare() => Plugin.ClientFixesReady;
 
-    static System.Reflection.MethodBase TargetMethod() => Plugin.OnVotingDoneMethod!;
+    static MethodBase TargetMethod() => Plugin.OnVotingDoneMethod!;
 
     static bool Prefix(string winningMap, ref IEnumerator __result)
     {
